@@ -102,7 +102,7 @@ public static class ServiceCollectionExtensions
             Title = "/editorpowertools/tools/powersearch/title",
             Description = "/editorpowertools/tools/powersearch/description",
             Url = ResourcePath("EditorPowertoolsGraph/PowerSearch"),
-            IconSvgPath = "<circle cx=\"10\" cy=\"10\" r=\"6.5\"/><line x1=\"15\" y1=\"15\" x2=\"21\" y2=\"21\"/><polyline points=\"7 8 13 8 11 10.5 11 13 9 12 9 10.5 7 8\"/>",
+            IconSvgPath = GraphSvgIcons.PowerSearch,
             Group = "Search",
             SortIndex = 370,
             AvailabilityCheck = ctx => FeatureEnabled(ctx, nameof(GraphFeatureToggles.PowerSearch)),

@@ -186,9 +186,9 @@ public abstract class GraphSearchProviderBase : ISearchProvider
             : maxResults;
 
         var scope = new GraphSearchScope(types, guids, FilterByLocale);
-        var request = new GraphSearchRequest(phrase, scope, language, GraphSearchFilters.None, fetch);
+        var request = new GraphSearchRequest(phrase, scope, language, GraphSearchFilters.None, fetch, Skip: 0, IncludeFacets: false);
         // The provider contract is synchronous, so the async search is blocked on here.
-        return _search.SearchAsync(request).GetAwaiter().GetResult().Hits;
+        return _search.SearchAsync(request, CancellationToken.None).GetAwaiter().GetResult().Hits;
     }
 
     private List<SearchResult> BuildPublished(

@@ -5,8 +5,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using BeldaVan.Optimizely.EditorPowerTools.Graph.Abstractions;
-using BeldaVan.Optimizely.EditorPowerTools.Graph.Settings;
-using BeldaVan.Optimizely.EditorPowerTools.Tools.EditorPowerSearch;
 
 namespace BeldaVan.Optimizely.EditorPowerTools.Graph.Tools.PowerSearch;
 

@@ -330,7 +330,7 @@ public class PowerSearchService : IPowerSearchService
 
         // Asks for eight times the cap because the access check and DraftMatches drop candidates.
         // Example: take 20 gives cap 6 and 48 candidates, of which at most 6 drafts are returned.
-        IReadOnlyList<ContentReference> drafts = _drafts.FindDrafts(phrase, singleLanguage, cap * 8, []);
+        IReadOnlyList<ContentReference> drafts = _drafts.FindDrafts(phrase, singleLanguage, cap * 8, new HashSet<int>());
         List<PowerSearchHitDto> rows = [];
         foreach (ContentReference reference in drafts)
         {
@@ -435,7 +435,7 @@ public class PowerSearchService : IPowerSearchService
             Name: content.Name ?? string.Empty,
             TypeName: ResolveTypeName(content),
             Language: language,
-            Breadcrumbs: Breadcrumb(content),
+            Breadcrumb: Breadcrumb(content),
             Changed: tracked?.Changed,
             ChangedBy: tracked?.ChangedBy,
             Status: status,
