@@ -28,6 +28,7 @@ using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -40,7 +41,7 @@ public static class StandInHost
     /// <summary>Registers the in-memory CMS (unless one is registered already) and the host package's services.</summary>
     public static IServiceCollection AddCmsStandIn(this IServiceCollection services, IConfiguration configuration, params Assembly[] localizationAssemblies)
     {
-        services.TryAddSingleton(_ => new InMemoryCms(StandInContent.Load(configuration["StandIn:Content"] ?? "content.json")));
+        services.TryAddSingleton(s => new InMemoryCms(StandInContent.Load(Path.Combine(s.GetService<IHostEnvironment>()?.ContentRootPath ?? string.Empty, configuration["StandIn:Content"] ?? "content.json"))));
         services.AddSingleton<IContentLoader>(s => s.GetRequiredService<InMemoryCms>());
         services.AddSingleton<IContentRepository>(s => s.GetRequiredService<InMemoryCms>());
         services.AddSingleton<IContentVersionRepository>(s => s.GetRequiredService<InMemoryCms>());
