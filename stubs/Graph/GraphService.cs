@@ -45,7 +45,7 @@ public sealed class InMemoryGraphClient(IContentRepository content, IContentVers
                     return Errors("Unknown field '" + field.Name.StringValue + "' on type 'Query'.");
                 }
 
-                data[(field.Alias?.Name ?? field.Name).StringValue] = Content(field, documents, vars);
+                data[ResponseName(field)] = Content(field, documents, vars);
             }
 
             return Task.FromResult(new JsonObject { ["data"] = data }.ToJsonString());
@@ -135,7 +135,7 @@ public sealed class InMemoryGraphClient(IContentRepository content, IContentVers
         var result = new JsonObject();
         foreach (var selection in field.SelectionSet?.Selections.OfType<GraphQLField>() ?? [])
         {
-            var name = (selection.Alias?.Name ?? selection.Name).StringValue;
+            var name = ResponseName(selection);
             result[name] = selection.Name.StringValue switch
             {
                 "total" => matched.Count,
@@ -298,7 +298,7 @@ public sealed class InMemoryGraphClient(IContentRepository content, IContentVers
         var result = new JsonObject();
         foreach (var field in selection.Selections.OfType<GraphQLField>())
         {
-            result[(field.Alias?.Name ?? field.Name).StringValue] = Project(node[field.Name.StringValue], field.SelectionSet);
+            result[ResponseName(field)] = Project(node[field.Name.StringValue], field.SelectionSet);
         }
 
         return result;
@@ -318,7 +318,7 @@ public sealed class InMemoryGraphClient(IContentRepository content, IContentVers
             var inner = field.SelectionSet?.Selections.OfType<GraphQLField>().Select(f => f.Name.StringValue).ToList() ?? [];
             if (!inner.Contains("count"))
             {
-                result[(field.Alias?.Name ?? field.Name).StringValue] = Facets(field.SelectionSet, children, vars);
+                result[ResponseName(field)] = Facets(field.SelectionSet, children, vars);
                 continue;
             }
 
@@ -330,7 +330,7 @@ public sealed class InMemoryGraphClient(IContentRepository content, IContentVers
                 .OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.Ordinal)
                 .Take(limit)
                 .Select(g => (JsonNode)new JsonObject { ["name"] = g.Key, ["count"] = g.Count() });
-            result[(field.Alias?.Name ?? field.Name).StringValue] = new JsonArray([.. counts]);
+            result[ResponseName(field)] = new JsonArray([.. counts]);
         }
 
         return result;
@@ -350,6 +350,9 @@ public sealed class InMemoryGraphClient(IContentRepository content, IContentVers
         GraphQLEnumValue name => name.Name.StringValue,
         _ => null,
     };
+
+    /// <summary>The field's alias when it has one, else its name.</summary>
+    private static string ResponseName(GraphQLField field) => (field.Alias?.Name ?? field.Name).StringValue;
 
     private static string Text(JsonNode? node) => node switch
     {
