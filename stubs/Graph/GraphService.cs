@@ -4,7 +4,8 @@
  * published content. Every root field "_Content" (under its alias when it has one) runs over one
  * document per published content version: its arguments limit, skip, locale, where and orderBy
  * filter, rank and page the documents, and its selection projects total, items and facets. The
- * access headers are taken and not used: the add-on trims by read access itself.
+ * access headers cg-username and cg-roles drop, before any matching, every document that user may
+ * not read, by the stand-in CMS's rule: no read roles, everyone; else a signed-in user in one of them.
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -36,7 +37,7 @@ public sealed class InMemoryGraphClient(IContentRepository content, IContentVers
         {
             var operation = Parser.Parse(query).Definitions.OfType<GraphQLOperationDefinition>().First();
             var vars = (variables ?? new Dictionary<string, object?>()).ToDictionary(v => v.Key, v => JsonSerializer.SerializeToNode(v.Value));
-            var documents = Documents();
+            var documents = Documents(headers);
             var data = new JsonObject();
             foreach (var field in operation.SelectionSet.Selections.OfType<GraphQLField>())
             {
@@ -61,14 +62,16 @@ public sealed class InMemoryGraphClient(IContentRepository content, IContentVers
 
     // --- documents -----------------------------------------------------------
 
-    /// <summary>One document per published version, in every language.</summary>
-    private List<JsonObject> Documents()
+    /// <summary>One document per published version, in every language, that the headers' user may read.</summary>
+    private List<JsonObject> Documents(IReadOnlyDictionary<string, string> headers)
     {
+        var signedIn = !string.IsNullOrEmpty(headers.GetValueOrDefault("cg-username"));
+        var roles = headers.GetValueOrDefault("cg-roles")?.Split(',') ?? [];
         var filter = new VersionFilter { Statuses = [VersionStatus.Published], ExcludeDeleted = true };
         var documents = new List<JsonObject>();
         foreach (var version in versions.List(filter, 0, int.MaxValue, out _))
         {
-            if (!content.TryGet(version.ContentLink, out ContentBase? item))
+            if (!content.TryGet(version.ContentLink, out ContentBase? item) || (item.ReadRoles.Count > 0 && !(signedIn && item.ReadRoles.Any(roles.Contains))))
             {
                 continue;
             }
@@ -345,7 +348,6 @@ public sealed class InMemoryGraphClient(IContentRepository content, IContentVers
         GraphQLListValue list => new JsonArray([.. (list.Values ?? []).Select(v => Value(v, vars))]),
         GraphQLStringValue text => text.Value.ToString(),
         GraphQLIntValue number => int.Parse(number.Value.Span),
-        GraphQLFloatValue number => double.Parse(number.Value.Span, System.Globalization.CultureInfo.InvariantCulture),
         GraphQLBooleanValue flag => flag.BoolValue,
         GraphQLEnumValue name => name.Name.StringValue,
         _ => null,

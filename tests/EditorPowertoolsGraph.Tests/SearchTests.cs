@@ -29,12 +29,13 @@ public class SearchTests
         var response = Power(Build(), new PowerSearchQuery { Q = "alpha" });
 
         Assert.Equal("ok", response.State);
-        Assert.Equal([4, 3, 1, 0], response.Tabs.Select(t => t.Total));
-        Assert.Equal(4, response.Total);
+        // "Alpha secret" needs WebAdmins: the Graph service neither counts nor returns it.
+        Assert.Equal([3, 3, 1, 0], response.Tabs.Select(t => t.Total));
+        Assert.Equal(3, response.Total);
         Assert.True(response.Hits[0] is { Name: "Alpha guide", IsDraft: true });
         Assert.Equal(["Alpha guide", "Alpha news", "Alpha sv"], response.Hits.Select(h => h.Name).Order());
-        Assert.Equal([("NewsPage", 1), ("StandardPage", 3)], response.Facets.Types.Select(t => (t.Value, t.Count)).Order());
-        Assert.Equal([("en", 3), ("sv", 1)], response.Facets.Languages.Select(t => (t.Value, t.Count)).Order());
+        Assert.Equal([("NewsPage", 1), ("StandardPage", 2)], response.Facets.Types.Select(t => (t.Value, t.Count)).Order());
+        Assert.Equal([("en", 2), ("sv", 1)], response.Facets.Languages.Select(t => (t.Value, t.Count)).Order());
     }
 
     [Fact]
@@ -45,7 +46,7 @@ public class SearchTests
         var sectioned = Power(services, new PowerSearchQuery { Q = "alpha", Sections = [G(10)] });
 
         Assert.Equal(1, typed.Total);
-        Assert.Contains(typed.Facets.Types, t => t is { Value: "StandardPage", Count: 3, Selected: false });
+        Assert.Contains(typed.Facets.Types, t => t is { Value: "StandardPage", Count: 2, Selected: false });
         Assert.Contains(typed.Facets.Types, t => t is { Value: "NewsPage", Selected: true });
         Assert.Contains(sectioned.Hits, h => h.Name == "Alpha sv");
         Assert.DoesNotContain(sectioned.Hits, h => h.Name is "Alpha guide");
