@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Security.Claims;
 using System.Text.Encodings.Web;
 using BeldaVan.Optimizely.EditorPowerTools.Abstractions;
+using BeldaVan.Optimizely.EditorPowerTools.Menu;
 using BeldaVan.Optimizely.EditorPowerTools.Permissions;
 using BeldaVan.Optimizely.EditorPowerTools.Tools.CmsDoctor.Models;
 using EPiServer;
@@ -127,7 +128,7 @@ public static class StandInHost
                 .Select(item => new { item.Text, item.Path, item.Url, item.SortIndex })
                 .ToList());
 
-        app.MapGet("/EPiServer/EditorPowertools/tools", (HttpContext ctx) =>
+        Delegate tools = (HttpContext ctx) =>
         {
             var localization = ctx.RequestServices.GetRequiredService<LocalizationService>();
             return ctx.RequestServices.GetServices<IPowertoolDescriptor>()
@@ -135,7 +136,10 @@ public static class StandInHost
                 .OrderBy(tool => tool.SortIndex)
                 .Select(tool => new { tool.Id, title = localization.GetString(tool.Title), description = localization.GetString(tool.Description), tool.Url, tool.Group, tool.IconSvgPath })
                 .ToList();
-        });
+        };
+        app.MapGet("/EPiServer/EditorPowertools/tools", tools);
+        // The tools listing is also the host package's overview, where the PowerSearch page links.
+        app.MapGet(Paths.ToResource(typeof(EditorPowertoolsMenuProvider), "EditorPowertools/Overview"), tools);
 
         app.MapGet("/EPiServer/{module}/ClientResources/{**path}", (string module, string path) =>
         {
