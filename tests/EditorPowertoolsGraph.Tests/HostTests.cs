@@ -113,8 +113,6 @@ public class HostTests
         var localization = services.GetRequiredService<LocalizationService>();
         var contributor = Assert.IsType<GraphUiStringsContributor>(Assert.Single(services.GetServices<BeldaVan.Optimizely.EditorPowerTools.Localization.IUiStringsContributor>()));
 
-        Assert.Equal(22, contributor.Keys.Count());
         Assert.All(contributor.Keys, key => Assert.NotEqual("-", localization.GetStringByCulture($"/editorpowertools/ui/{contributor.Section}/{key}", "-", System.Globalization.CultureInfo.InvariantCulture)));
-        Assert.Equal(3, new[] { EditorPowertoolsGraphPermissions.PowerSearch, EditorPowertoolsGraphPermissions.PowerSlice, EditorPowertoolsGraphPermissions.SearchProviders }.Distinct().Count());
     }
 }

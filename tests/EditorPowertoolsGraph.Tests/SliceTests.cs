@@ -70,11 +70,12 @@ public class SliceTests
     [Fact]
     public void SliceSortFollowsTheSortParameterAmongTheOfferedOptions()
     {
-        var services = Build();
+        // The guide's current content was saved 30 days ago, the new draft 10, the rejected page 2.
+        var services = Build(content: Site(V(17, 30, 2, 2, "Beta draft", VersionStatus.CheckedOut, 10)));
 
-        Assert.Equal(["Alpha guide", "Alpha rejected"], Run(services, "ept-slice-drafts", "byname"));
-        Assert.Equal(["Alpha guide", "Alpha rejected"], Run(services, "ept-slice-drafts", "Oldest"));
-        Assert.Equal(["Alpha rejected", "Alpha guide"], Run(services, "ept-slice-drafts", "sideways"));
+        Assert.Equal(["Alpha guide", "Alpha rejected", "Beta draft"], Run(services, "ept-slice-drafts", "byname"));
+        Assert.Equal(["Alpha guide", "Beta draft", "Alpha rejected"], Run(services, "ept-slice-drafts", "Oldest"));
+        Assert.Equal(["Alpha rejected", "Beta draft", "Alpha guide"], Run(services, "ept-slice-drafts", "sideways"));
         // Recently changed does not offer Oldest, so its first option, Newest, applies.
         Assert.Equal(Run(services, "ept-slice-recentlychanged"), Run(services, "ept-slice-recentlychanged", "Oldest"));
     }
@@ -100,6 +101,6 @@ public class SliceTests
         // The guide's newest version is a draft; the row holds its current, published content.
         var guide = Assert.Single(rows, r => r.Content.ContentLink.ID == 11);
         Assert.Equal("Alpha guide", guide.Content.Name);
-        Assert.Equal(Now.AddDays(-1), guide.SavedLocal);
+        Assert.Equal(Now.AddDays(-1).ToLocalTime(), guide.SavedLocal);
     }
 }

@@ -22,7 +22,7 @@ internal sealed class FixedTime(DateTimeOffset now) : TimeProvider
 {
     public override DateTimeOffset GetUtcNow() => now;
 
-    public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
+    public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Local;
 }
 
 /// <summary>A Graph client that always fails with a GraphQL error.</summary>
