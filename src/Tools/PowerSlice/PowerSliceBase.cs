@@ -13,6 +13,9 @@ using EPiServer.Framework.Localization;
 using Microsoft.AspNetCore.Http;
 using BeldaVan.Optimizely.EditorPowerTools.Graph.Permissions;
 
+/// <summary>
+/// Base of every power slice: localized name, slice access check and sorting by the "sort" parameter.
+/// </summary>
 public abstract class PowerSliceBase : ContentQueryBase
 {
     private readonly GraphFeatureAccessChecker _access;
@@ -27,36 +30,36 @@ public abstract class PowerSliceBase : ContentQueryBase
         LocalizationService localization)
         : base(contentRepository, queryHelper)
     {
-        _access = access;
-        _http = http;
-        _localization = localization;
+        this._access = access;
+        this._http = http;
+        this._localization = localization;
     }
 
     /// <summary>Localization key of the slice's name.</summary>
     protected abstract string DisplayNamePath { get; }
 
-    public override string DisplayName => _localization.GetString(DisplayNamePath);
+    public override string DisplayName => this._localization.GetString(this.DisplayNamePath);
 
     /// <summary>The orders offered; the first is the default.</summary>
     public abstract IReadOnlyList<SliceSortOption> SortOptions { get; }
 
     /// <summary>The request user's name; null when anonymous.</summary>
     protected string? CurrentUserName =>
-        _http.HttpContext?.User?.Identity is { IsAuthenticated: true, Name: { } name } ? name : null;
+        this._http.HttpContext?.User?.Identity is { IsAuthenticated: true, Name: { } name } ? name : null;
 
     protected bool HasSliceAccess() =>
-        _access.HasUiAccess(_http.HttpContext, "PowerSlice", EditorPowertoolsGraphPermissions.PowerSlice);
+        this._access.HasUiAccess(this._http.HttpContext, "PowerSlice", EditorPowertoolsGraphPermissions.PowerSlice);
 
     public override IEnumerable<IContent> ExecuteQuery(ContentQueryParameters parameters)
     {
-        if (!HasSliceAccess())
+        if (!this.HasSliceAccess())
         {
             return [];
         }
 
-        var sort = Enum.TryParse<SliceSortOption>(parameters.AllParameters["sort"], true, out var requested) && SortOptions.Contains(requested)
+        var sort = Enum.TryParse<SliceSortOption>(parameters.AllParameters["sort"], true, out var requested) && this.SortOptions.Contains(requested)
             ? requested
-            : SortOptions[0];
+            : this.SortOptions[0];
         var items = base.ExecuteQuery(parameters);
         return sort switch
         {

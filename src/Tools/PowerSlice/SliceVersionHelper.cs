@@ -8,6 +8,9 @@ namespace BeldaVan.Optimizely.EditorPowerTools.Graph.Tools.PowerSlice;
 using EPiServer;
 using EPiServer.Core;
 
+/// <summary>
+/// Version filters and version-to-content loading shared by the version-backed slices.
+/// </summary>
 public static class SliceVersionHelper
 {
     /// <summary>Versions in the given statuses, deleted content left out, newest or oldest change first.</summary>
