@@ -152,7 +152,6 @@ public sealed record ContentVersion(ContentReference ContentLink, string Name, s
 public enum VersionSortColumn
 {
     Changed,
-    Name,
 }
 
 public enum VersionSortDirection

@@ -156,8 +156,7 @@ public sealed class InMemoryCms : IContentRepository, IContentVersionRepository,
             .Where(v => string.IsNullOrEmpty(filter.ChangedBy) || v.ChangedBy.Equals(filter.ChangedBy, StringComparison.OrdinalIgnoreCase))
             .Where(v => !filter.ExcludeDeleted || !v.IsDeleted)
             .Select(v => new ContentVersion(v.ContentLink, v.Name, v.Language.Name, v.Status, v.Saved, v.ChangedBy));
-        Func<ContentVersion, object> key = filter.SortColumn == VersionSortColumn.Name ? v => v.Name : v => v.Saved;
-        var sorted = (filter.SortDirection == VersionSortDirection.Descending ? matched.OrderByDescending(key) : matched.OrderBy(key)).ToList();
+        var sorted = (filter.SortDirection == VersionSortDirection.Descending ? matched.OrderByDescending(v => v.Saved) : matched.OrderBy(v => v.Saved)).ToList();
         totalCount = sorted.Count;
         return sorted.Skip(Math.Max(0, startIndex)).Take(Math.Max(0, maxRows)).ToList();
     }

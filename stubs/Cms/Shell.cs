@@ -65,13 +65,7 @@ namespace EPiServer.Cms.Shell.UI.Rest.ContentQuery
     {
         protected ContentQueryBase(IContentRepository contentRepository, IContentQueryHelper queryHelper)
         {
-            ContentRepository = contentRepository;
-            QueryHelper = queryHelper;
         }
-
-        protected IContentRepository ContentRepository { get; }
-
-        protected IContentQueryHelper QueryHelper { get; }
 
         public abstract string Name { get; }
 
