@@ -61,12 +61,12 @@ namespace BeldaVan.Optimizely.EditorPowerTools.Graph.Cms12
                 variables["pattern"] = GraphQueryText.LikePattern(request.Phrase);
             }
 
+            variables["skip"] = Math.Max(request.Skip, 0);
+
             if (!request.IncludeFacets)
             {
                 return new GraphRequest(BuildPlainQuery(request.Scope, browse), variables);
             }
-
-            variables["skip"] = Math.Max(request.Skip, 0);
 
             var selectedTypes = filters.ContentTypes;
             var selectedSections = filters.Sections.Select(g => g.ToString("D")).ToArray();
@@ -102,13 +102,15 @@ namespace BeldaVan.Optimizely.EditorPowerTools.Graph.Cms12
         private string BuildPlainQuery(GraphSearchScope scope, bool browse)
         {
             return $$"""
-                query EditorSearch({{PhraseVariables(browse)}}$limit: Int!, $locale: [Locales!]) {
+                query EditorSearch({{PhraseVariables(browse)}}$limit: Int!, $locale: [Locales!], $skip: Int!) {
                     Content(
                         limit: $limit
+                        skip: $skip
                         locale: $locale
                         where: {{BuildWhere(scope, browse, [], [])}}
                         orderBy: {{OrderBy(browse)}}
                     ) {
+                        total
                         items {
                             Name
                             RouteSegment

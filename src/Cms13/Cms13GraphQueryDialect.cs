@@ -45,11 +45,11 @@ internal sealed class Cms13GraphQueryDialect : IGraphQueryDialect
             variables["phrase"] = request.Phrase;
             variables["pattern"] = GraphQueryText.LikePattern(request.Phrase);
         }
+        variables["skip"] = Math.Max(request.Skip, 0);
         if (!request.IncludeFacets)
         {
             return new GraphRequest(BuildPlainQuery(request.Scope, browse), variables);
         }
-        variables["skip"] = Math.Max(request.Skip, 0);
         var types = filters.ContentTypes;
         var sections = filters.Sections.Select(g => g.ToString("N")).ToArray();
         if (types.Count > 0) variables["selectedTypes"] = types;
@@ -146,13 +146,15 @@ internal sealed class Cms13GraphQueryDialect : IGraphQueryDialect
     }
 
     private string BuildPlainQuery(GraphSearchScope scope, bool browse) => $$"""
-        query EditorSearch({{PhraseVariables(browse)}}$limit: Int!, $locale: [Locales]) {
+        query EditorSearch({{PhraseVariables(browse)}}$limit: Int!, $locale: [Locales], $skip: Int!) {
             _Content(
                 limit: $limit
+                skip: $skip
                 locale: $locale
                 where: {{BuildWhere(scope, browse, Array.Empty<string>(), Array.Empty<string>())}}
                 orderBy: {{OrderBy(browse)}}
             ) {
+                total
                 items {
                     _metadata { key displayName locale }
                 }

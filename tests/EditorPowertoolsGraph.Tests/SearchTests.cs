@@ -3,10 +3,14 @@
  * services over the stand-in CMS and Graph service.
  */
 using BeldaVan.Optimizely.EditorPowerTools.Abstractions;
+using BeldaVan.Optimizely.EditorPowerTools.Graph.Abstractions;
+using BeldaVan.Optimizely.EditorPowerTools.Graph.Cms12;
+using BeldaVan.Optimizely.EditorPowerTools.Graph.Configuration;
 using BeldaVan.Optimizely.EditorPowerTools.Graph.Tools.PowerSearch;
 using EPiServer.Core;
 using EPiServer.Shell.Search;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 using Optimizely.Graph.Core.Client;
 using Xunit;
 using static EditorPowertoolsGraph.Tests.TestSite;
@@ -64,6 +68,23 @@ public class SearchTests
         Assert.True(first.NextSkip > 0);
         Assert.DoesNotContain(second.Hits, h => h.IsDraft);
         Assert.NotEmpty(second.Hits);
+    }
+
+    [Fact]
+    public void GraphSearchWithoutFacetsPagesOnAndCounts()
+    {
+        var services = Build();
+        GraphSearchRequest Page(int skip) => new("alpha", new GraphSearchScope(["PageData"], [], false), null!, GraphSearchFilters.None, 1, skip, IncludeFacets: false);
+        var graph = services.GetRequiredService<IGraphSearchService>();
+        var first = graph.SearchAsync(Page(0), CancellationToken.None).GetAwaiter().GetResult();
+        var second = graph.SearchAsync(Page(1), CancellationToken.None).GetAwaiter().GetResult();
+        var cms12 = new Cms12GraphQueryDialect(services.GetRequiredService<IOptions<EditorPowertoolsGraphOptions>>()).BuildSearch(Page(1));
+
+        Assert.Equal(3, second.Total);
+        Assert.NotEqual(first.Hits[0].ContentGuid, second.Hits[0].ContentGuid);
+        Assert.Equal(1, cms12.Variables["skip"]);
+        Assert.Contains("skip: $skip", cms12.Query);
+        Assert.Contains("total", cms12.Query);
     }
 
     [Fact]

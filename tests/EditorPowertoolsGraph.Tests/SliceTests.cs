@@ -38,8 +38,8 @@ public class SliceTests
     }
 
     [Fact]
-    public void DraftsListsRejectedAndCheckedOutPagesNewestFirst() =>
-        Assert.Equal(["Alpha rejected", "Alpha guide"], Run(Build(), "ept-slice-drafts"));
+    public void DraftsListsCheckedOutAndCheckedInPagesNewestFirstButNotRejectedOnes() =>
+        Assert.Equal(["Alpha ready", "Alpha guide"], Run(Build(content: Site(V(17, 30, 2, 2, "Alpha ready", VersionStatus.CheckedIn, 2))), "ept-slice-drafts"));
 
     [Fact]
     public void AwaitingApprovalListsOldestFirst()
@@ -70,12 +70,12 @@ public class SliceTests
     [Fact]
     public void SliceSortFollowsTheSortParameterAmongTheOfferedOptions()
     {
-        // The guide's current content was saved 30 days ago, the new draft 10, the rejected page 2.
-        var services = Build(content: Site(V(17, 30, 2, 2, "Beta draft", VersionStatus.CheckedOut, 10)));
+        // The guide's current content was saved 30 days ago, the new draft 10, the checked-in page 2.
+        var services = Build(content: Site(V(17, 30, 2, 2, "Beta draft", VersionStatus.CheckedOut, 10), V(19, 34, 2, 2, "Alpha ready", VersionStatus.CheckedIn, 2)));
 
-        Assert.Equal(["Alpha guide", "Alpha rejected", "Beta draft"], Run(services, "ept-slice-drafts", "byname"));
-        Assert.Equal(["Alpha guide", "Beta draft", "Alpha rejected"], Run(services, "ept-slice-drafts", "Oldest"));
-        Assert.Equal(["Alpha rejected", "Beta draft", "Alpha guide"], Run(services, "ept-slice-drafts", "sideways"));
+        Assert.Equal(["Alpha guide", "Alpha ready", "Beta draft"], Run(services, "ept-slice-drafts", "byname"));
+        Assert.Equal(["Alpha guide", "Beta draft", "Alpha ready"], Run(services, "ept-slice-drafts", "Oldest"));
+        Assert.Equal(["Alpha ready", "Beta draft", "Alpha guide"], Run(services, "ept-slice-drafts", "sideways"));
         // Recently changed does not offer Oldest, so its first option, Newest, applies.
         Assert.Equal(Run(services, "ept-slice-recentlychanged"), Run(services, "ept-slice-recentlychanged", "Oldest"));
     }

@@ -23,7 +23,7 @@ public class DraftsSlice : VersionBackedSlice
     /// </summary>
     private static readonly VersionStatus[] Statuses =
     [
-        VersionStatus.Rejected,
+        VersionStatus.CheckedIn,
         VersionStatus.NotCreated,
         VersionStatus.CheckedOut,
     ];
