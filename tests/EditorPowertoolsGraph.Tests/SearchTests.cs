@@ -71,13 +71,13 @@ public class SearchTests
     }
 
     [Fact]
-    public void GraphSearchWithoutFacetsPagesOnAndCounts()
+    public async Task GraphSearchWithoutFacetsPagesOnAndCounts()
     {
         var services = Build();
         GraphSearchRequest Page(int skip) => new("alpha", new GraphSearchScope(["PageData"], [], false), null!, GraphSearchFilters.None, 1, skip, IncludeFacets: false);
         var graph = services.GetRequiredService<IGraphSearchService>();
-        var first = graph.SearchAsync(Page(0), CancellationToken.None).GetAwaiter().GetResult();
-        var second = graph.SearchAsync(Page(1), CancellationToken.None).GetAwaiter().GetResult();
+        var first = await graph.SearchAsync(Page(0), CancellationToken.None);
+        var second = await graph.SearchAsync(Page(1), CancellationToken.None);
         var cms12 = new Cms12GraphQueryDialect(services.GetRequiredService<IOptions<EditorPowertoolsGraphOptions>>()).BuildSearch(Page(1));
 
         Assert.Equal(3, second.Total);
