@@ -56,8 +56,8 @@ public class GraphFeatureAccessChecker
         if (authz == null) return false;
 
         // The policy is evaluated synchronously against the current user.
-        var resource = authz.AuthorizeAsync(context.User, "evnebex:editorpowertools").GetAwaiter().GetResult();
-        if (!resource.Succeeded) return false;
+        var result = authz.AuthorizeAsync(context.User, "evnebex:editorpowertools").GetAwaiter().GetResult();
+        if (!result.Succeeded) return false;
 
         return HasAccess(context, featureName, permissionType);
     }

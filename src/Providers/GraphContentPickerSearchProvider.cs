@@ -87,14 +87,14 @@ public sealed class GraphContentPickerSearchProvider : IContentSearchProvider
                 hits = Query(query, types, [], GraphSearchService.MaxLimit);
             }
 
-            var results = new HashSet<int>();
+            var seenIds = new HashSet<int>();
             var output = new List<ContentSearchHit>();
             foreach (var hit in hits)
             {
                 // Conditions short-circuit in order. The id is recorded as seen before the
                 // read-access and root checks, so a later hit with the same id is skipped even
                 // when this one was rejected.
-                if (!_repository.TryGet(hit.ContentGuid, out IContent? content) || content is null || !results.Add(content.ContentLink.ID) || !content.QueryDistinctAccess(AccessLevel.Read) || !SearchRoots.Contains(content, roots, _loader))
+                if (!_repository.TryGet(hit.ContentGuid, out IContent? content) || content is null || !seenIds.Add(content.ContentLink.ID) || !content.QueryDistinctAccess(AccessLevel.Read) || !SearchRoots.Contains(content, roots, _loader))
                 {
                     continue;
                 }

@@ -553,8 +553,8 @@ public class PowerSearchService : IPowerSearchService
 
             // A section holding every hit does not narrow the result, so it is shown only when selected.
             // Unselected sections are capped.
-            bool countsCorrupted = result.Total >= 0 && value.Count == result.Total;
-            if (countsCorrupted && !selected)
+            bool holdsEveryHit = result.Total >= 0 && value.Count == result.Total;
+            if (holdsEveryHit && !selected)
             {
                 continue;
             }

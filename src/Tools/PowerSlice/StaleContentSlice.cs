@@ -57,7 +57,7 @@ public class StaleContentSlice : VersionBackedSlice
             .LeastRecentlySaved(this.Versions, this.Loader, this.Options.MaxVersions)
             .Where(x => x.SavedLocal <= cutoff)
             .Select(x => x.Content)
-            .Where(c => c is PageData { Status: VersionStatus.Published } versionable
-                        && (versionable as IChangeTrackable)?.Saved <= cutoff);
+            .Where(c => c is PageData { Status: VersionStatus.Published } page
+                        && page.Saved <= cutoff);
     }
 }
