@@ -32,7 +32,7 @@ public abstract class GraphSearchProviderBase : ISearchProvider
     /// Draft candidates are fetched at this many times the draft budget, because access, scope and
     /// root checks drop many of them. For example, a budget of 3 asks for 24 candidates.
     /// </summary>
-    private const int DraftCandidateMultiplier = 8;
+    internal const int DraftCandidateMultiplier = 8;
 
     private readonly IGraphSearchService _search;
     private readonly IGraphAvailability _availability;
@@ -182,7 +182,7 @@ public abstract class GraphSearchProviderBase : ISearchProvider
         // 1. For example, 10 × 5 with a cap of 200 gives 50. Without roots, exactly maxResults is
         // fetched.
         var fetch = overfetch
-            ? Math.Min(Math.Min(maxResults * Math.Max(1, options.OverfetchFactor), Math.Max(1, options.MaxOverfetch)), 100)
+            ? Math.Min(Math.Min(maxResults * Math.Max(1, options.OverfetchFactor), Math.Max(1, options.MaxOverfetch)), GraphSearchService.MaxLimit)
             : maxResults;
 
         var scope = new GraphSearchScope(types, guids, FilterByLocale);

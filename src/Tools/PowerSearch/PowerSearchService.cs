@@ -111,7 +111,7 @@ public class PowerSearchService : IPowerSearchService
         // capped by MaxOverfetch and by 100, so hidden rows can be dropped and the page still
         // fills. Example: take 20, factor 3, MaxOverfetch 50 gives min(60, 50, 100) = 50.
         int limit = Math.Min(
-            Math.Min(take * Math.Max(1, options.OverfetchFactor), Math.Max(1, options.MaxOverfetch)), 100);
+            Math.Min(take * Math.Max(1, options.OverfetchFactor), Math.Max(1, options.MaxOverfetch)), GraphSearchService.MaxLimit);
 
         Dictionary<PowerSearchTab, int> counts = [];
         GraphSearchResult tabResult;
@@ -330,7 +330,7 @@ public class PowerSearchService : IPowerSearchService
 
         // Asks for eight times the cap because the access check and DraftMatches drop candidates.
         // Example: take 20 gives cap 6 and 48 candidates, of which at most 6 drafts are returned.
-        IReadOnlyList<ContentReference> drafts = _drafts.FindDrafts(phrase, singleLanguage, cap * 8, new HashSet<int>());
+        IReadOnlyList<ContentReference> drafts = _drafts.FindDrafts(phrase, singleLanguage, cap * GraphSearchProviderBase.DraftCandidateMultiplier, new HashSet<int>());
         List<PowerSearchHitDto> rows = [];
         foreach (ContentReference reference in drafts)
         {
