@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.Json;
 using BeldaVan.Optimizely.EditorPowerTools.Graph.Abstractions;
 using BeldaVan.Optimizely.EditorPowerTools.Graph.Configuration;
 using BeldaVan.Optimizely.EditorPowerTools.Graph.Search;
@@ -85,7 +86,7 @@ namespace BeldaVan.Optimizely.EditorPowerTools.Graph.Cms12
                 variables);
         }
 
-        public GraphSearchResult ParseSearch(System.Text.Json.JsonElement data, bool includeFacets)
+        public GraphSearchResult ParseSearch(JsonElement data, bool includeFacets)
         {
             var hits = ReadHits(data);
             var total = GraphQueryText.ReadTotal(data, "Content");
@@ -244,14 +245,14 @@ namespace BeldaVan.Optimizely.EditorPowerTools.Graph.Cms12
 
         // -- reading ----------------------------------------------------------------------------
 
-        private static List<GraphSearchHit> ReadHits(System.Text.Json.JsonElement data)
+        private static List<GraphSearchHit> ReadHits(JsonElement data)
         {
             var hits = new List<GraphSearchHit>();
 
-            if (data.ValueKind != System.Text.Json.JsonValueKind.Object
+            if (data.ValueKind != JsonValueKind.Object
                 || !data.TryGetProperty("Content", out var content)
                 || !content.TryGetProperty("items", out var items)
-                || items.ValueKind != System.Text.Json.JsonValueKind.Array)
+                || items.ValueKind != JsonValueKind.Array)
             {
                 return hits;
             }
@@ -280,7 +281,7 @@ namespace BeldaVan.Optimizely.EditorPowerTools.Graph.Cms12
             return hits;
         }
 
-        private static GraphFacets ReadFacets(System.Text.Json.JsonElement data)
+        private static GraphFacets ReadFacets(JsonElement data)
         {
             if (!GraphQueryText.TryGet(data, out var content, "Content", "facets"))
             {

@@ -22,12 +22,12 @@ public class DraftSearch
     /// <summary>
     /// The statuses treated as work in progress; versions in any other status are not listed.
     /// </summary>
-    private static readonly EPiServer.Core.VersionStatus[] DraftStatuses = [EPiServer.Core.VersionStatus.Draft, EPiServer.Core.VersionStatus.CheckedOut];
+    private static readonly VersionStatus[] DraftStatuses = [VersionStatus.Draft, VersionStatus.CheckedOut];
 
-    private readonly EPiServer.Core.IContentVersionRepository _versions;
-    private readonly Microsoft.Extensions.Logging.ILogger<DraftSearch> _logger;
+    private readonly IContentVersionRepository _versions;
+    private readonly ILogger<DraftSearch> _logger;
 
-    public DraftSearch(EPiServer.Core.IContentVersionRepository versions, Microsoft.Extensions.Logging.ILogger<DraftSearch> logger)
+    public DraftSearch(IContentVersionRepository versions, ILogger<DraftSearch> logger)
     {
         _versions = versions ?? throw new ArgumentNullException(nameof(versions));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
@@ -39,7 +39,7 @@ public class DraftSearch
     /// an empty language searches every branch. Empty result on any retrieval failure: drafts are an
     /// overlay, never a reason to lose the pipeline's results.
     /// </summary>
-    public virtual IReadOnlyList<EPiServer.Core.ContentReference> FindDrafts(string phrase, string language, int candidateLimit, ISet<int> alreadyFound)
+    public virtual IReadOnlyList<ContentReference> FindDrafts(string phrase, string language, int candidateLimit, ISet<int> alreadyFound)
     {
         // A blank phrase or a non-positive limit returns an empty list before the repository is
         // touched.
@@ -48,14 +48,14 @@ public class DraftSearch
             return [];
         }
 
-        var filter = new EPiServer.Core.VersionFilter
+        var filter = new VersionFilter
         {
             Name = phrase,
             Statuses = DraftStatuses,
             ProviderName = string.Empty,
             ExcludeDeleted = true,
-            SortColumn = EPiServer.Core.VersionSortColumn.Changed,
-            SortDirection = EPiServer.Core.VersionSortDirection.Descending
+            SortColumn = VersionSortColumn.Changed,
+            SortDirection = VersionSortDirection.Descending
         };
 
         try
@@ -71,7 +71,7 @@ public class DraftSearch
             // alreadyFound are skipped. With candidateLimit 10, up to 40 versions are read to
             // collect at most 10 items.
             var versions = _versions.List(filter, 0, candidateLimit * 4, out _);
-            var result = new List<EPiServer.Core.ContentReference>();
+            var result = new List<ContentReference>();
             var seen = new HashSet<int>();
             foreach (var version in versions)
             {

@@ -67,7 +67,7 @@ public sealed class GraphBlockSearchProvider : GraphSearchProviderBase
         // Null or empty roots are skipped.
         if (!ContentReference.IsNullOrEmpty(root))
         {
-            roots.Add(ContentReferenceExtensions.ToReferenceWithoutVersion(root!));
+            roots.Add(root!.ToReferenceWithoutVersion());
         }
     }
 }

@@ -65,10 +65,10 @@ public sealed class GraphContentPickerSearchProvider : IContentSearchProvider
             }
 
             var roots = new HashSet<ContentReference>();
-            var ancestors = new List<System.Guid>();
+            var ancestors = new List<Guid>();
             // When the root is empty, cannot be loaded or has an empty GUID, both lists stay empty
             // and no ancestor filter is sent.
-            if (!ContentReference.IsNullOrEmpty(root) && _loader.TryGet(root, out IContent? rootContent) && rootContent is not null && rootContent.ContentGuid != System.Guid.Empty)
+            if (!ContentReference.IsNullOrEmpty(root) && _loader.TryGet(root, out IContent? rootContent) && rootContent is not null && rootContent.ContentGuid != Guid.Empty)
             {
                 roots.Add(rootContent.ContentLink.ToReferenceWithoutVersion());
                 ancestors.Add(rootContent.ContentGuid);
@@ -77,7 +77,7 @@ public sealed class GraphContentPickerSearchProvider : IContentSearchProvider
             var types = _search.ValidateContentTypes(PickerTypes);
             // Asks Graph for three times maxResults, capped at MaxLimit, because later checks drop
             // hits: 20 fetches 60, and 50 fetches 100.
-            var fetch = System.Math.Min(System.Math.Max(maxResults * 3, maxResults), GraphSearchService.MaxLimit);
+            var fetch = Math.Min(Math.Max(maxResults * 3, maxResults), GraphSearchService.MaxLimit);
             var hits = Query(query, types, ancestors, fetch);
             // The retry runs only when a root scope was used and returned nothing. It drops the
             // ancestor filter and uses the full MaxLimit, leaving the SearchRoots check below to
@@ -117,7 +117,7 @@ public sealed class GraphContentPickerSearchProvider : IContentSearchProvider
         }
     }
 
-    private IReadOnlyList<GraphSearchHit> Query(string query, IReadOnlyList<string> types, IReadOnlyList<System.Guid> ancestors, int limit)
+    private IReadOnlyList<GraphSearchHit> Query(string query, IReadOnlyList<string> types, IReadOnlyList<Guid> ancestors, int limit)
     {
         // FilterByLocale is false and Language is null, so picker searches are not narrowed to one
         // locale.

@@ -140,7 +140,7 @@ public abstract class GraphSearchProviderBase : ISearchProvider
             var userSpecified = parsed.Count > 0;
             // When the query gives no valid roots, the provider's DefaultRoots apply. The default
             // is an empty set, which means no restriction.
-            var roots = userSpecified ? parsed : (IReadOnlySet<ContentReference>)DefaultRoots();
+            var roots = userSpecified ? parsed : DefaultRoots();
 
             var types = _search.ValidateContentTypes(ScopeTypes);
             var guids = SearchRoots.ToGuids(roots, _loader);

@@ -76,7 +76,7 @@ public class GraphHealthCheck : DoctorCheckBase
                     // is discarded, so success means only that the executor returned without
                     // throwing. The variables dictionary is empty because the health query is sent
                     // without variables.
-                    executor.ExecuteAsync(new GraphRequest(dialect.HealthQuery, new System.Collections.Generic.Dictionary<string, object?>()), CancellationToken.None).GetAwaiter().GetResult();
+                    executor.ExecuteAsync(new GraphRequest(dialect.HealthQuery, new Dictionary<string, object?>()), CancellationToken.None).GetAwaiter().GetResult();
                     return Ok(L(Prefix + "ok", "Optimizely Graph is configured and responding."), null);
                 }
                 catch (GraphQueryException ex)
