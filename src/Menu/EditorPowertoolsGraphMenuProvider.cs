@@ -46,7 +46,7 @@ public class EditorPowertoolsGraphMenuProvider : IMenuProvider
     }
 
     private static string GetResourcePath(string resourcePath)
-        => global::EPiServer.Shell.Paths.ToResource(typeof(EditorPowertoolsGraphMenuProvider), resourcePath);
+        => Paths.ToResource(typeof(EditorPowertoolsGraphMenuProvider), resourcePath);
 
     private static bool IsFeatureEnabled(HttpContext context, string featureName)
     {

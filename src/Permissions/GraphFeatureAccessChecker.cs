@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
+using EPiServer.Security;
 using BeldaVan.Optimizely.EditorPowerTools.Graph.Configuration;
 using BeldaVan.Optimizely.EditorPowerTools.Permissions;
 
@@ -36,7 +37,7 @@ public class GraphFeatureAccessChecker
         return (bool)(property.GetValue(features) ?? false);
     }
 
-    public virtual bool HasAccess(HttpContext? context, string featureName, global::EPiServer.Security.PermissionType permissionType)
+    public virtual bool HasAccess(HttpContext? context, string featureName, PermissionType permissionType)
     {
         // A disabled toggle denies access before the permission check runs.
         if (!IsFeatureEnabled(featureName)) return false;
@@ -47,7 +48,7 @@ public class GraphFeatureAccessChecker
     /// UI/menu check: authorize against the <c>evnebex:editorpowertools</c> policy
     /// AND require the feature permission.
     /// </summary>
-    public virtual bool HasUiAccess(HttpContext? context, string featureName, global::EPiServer.Security.PermissionType permissionType)
+    public virtual bool HasUiAccess(HttpContext? context, string featureName, PermissionType permissionType)
     {
         // Anonymous users, or a missing authorization service, are always denied.
         if (context?.User?.Identity?.IsAuthenticated != true) return false;

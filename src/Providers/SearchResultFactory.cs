@@ -11,6 +11,7 @@ using System.Linq;
 using System.Web;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
+using EPiServer.Editor;
 using EPiServer.Framework.Localization;
 using EPiServer.Shell;
 using EPiServer.Shell.Search;
@@ -81,11 +82,11 @@ public class SearchResultFactory
     /// The UI descriptor type identifier of the content (<c>cms/page</c>, <c>cms/image</c>, ...).
     /// </summary>
     protected virtual string? ResolveTypeIdentifier(IContent content)
-        => global::EPiServer.Cms.Shell.IContentExtensions.GetTypeIdentifier(content, _descriptors);
+        => EPiServer.Cms.Shell.IContentExtensions.GetTypeIdentifier(content, _descriptors);
 
     protected virtual string ResolveEditUrl(IContent content)
     {
-        return global::EPiServer.Editor.PageEditing.GetEditUrl(content.ContentLink);
+        return PageEditing.GetEditUrl(content.ContentLink);
     }
 
     private string? ResolveTypeName(IContent content)
